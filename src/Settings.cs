@@ -1,0 +1,9 @@
+using System;
+
+namespace sdPlugin
+{
+    class Settings
+    {
+        public string Environment { get; set; }
+    }
+}
