@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
-using WebSocketSharp;
 using System.Drawing.Imaging;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
@@ -85,7 +84,7 @@ namespace sdPlugin
                 return;
             }
 
-            var apiUrl = Settings.Environment == "staging" ? "https://staging.cloud.example/" : Settings.Environment == "dev"? "https://dev.cloud.example/": "https://cloud.example/";
+            var apiUrl = Settings.ApiUrl ?? (Settings.Environment == "staging" ? "https://staging.cloud.example/" : Settings.Environment == "dev"? "https://dev.cloud.example/": "https://cloud.example/");
 
             new StreamDeckPlugin(port, pluginUuid, registerEvent, info2, apiUrl).Run();
         }

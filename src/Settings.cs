@@ -5,5 +5,6 @@ namespace sdPlugin
     class Settings
     {
         public string Environment { get; set; }
+        public string ApiUrl { get; set; }
     }
 }
