@@ -6,7 +6,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
-using Xunit;
 
 namespace sdPlugin.Tests
 {
@@ -17,10 +16,11 @@ namespace sdPlugin.Tests
         public readonly Process Process;
         public readonly BlockingCollection<string> Output = new BlockingCollection<string>();
         public readonly BlockingCollection<string> Errors = new BlockingCollection<string>();
+        private readonly string configHome;
 
         public Started(string exe, string arguments, string apiUrl = null)
         {
-            string configHome = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            configHome = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(configHome + "/tv.meldefen.cloud.sdPlugin");
             if (apiUrl != null)
             {
@@ -45,6 +45,7 @@ namespace sdPlugin.Tests
         public virtual void Dispose()
         {
             if (!Process.HasExited) Process.Kill();
+            Directory.Delete(configHome, true);
         }
 
         public static int FreePort()

@@ -1,7 +1,7 @@
 // Small working replacement of the cloud's REST API, which can't be reached here: serves the two endpoints
 // that the plugin calls, on http://127.0.0.1:PORT/rest/, for one API token and the snapshots of a JSON file.
 //   GET  list-snapshots    the file's snapshots, [{ "id", "name" }]
-//   POST restore-snapshot  { "snapshot_id", "clear_all" }: makes that snapshot the current one and prints it
+//   POST restore-snapshot  { "snapshot_id", "clear_all" }: restores that snapshot, which here is to print it
 using System;
 using System.IO;
 using System.Linq;
@@ -23,7 +23,6 @@ namespace CloudApi
             }
             string token = args[1];
             var snapshots = JArray.Parse(File.ReadAllText(args[2]));
-            string current = null;
 
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/rest/");
@@ -58,10 +57,9 @@ namespace CloudApi
                     }
                     else
                     {
-                        current = id;
                         bool clearAll = (bool?)body["clear_all"] ?? false;
-                        Console.WriteLine("restored snapshot {0} ({1}), clear_all {2}", current, snapshot["name"], clearAll ? "true" : "false");
-                        reply = new JObject { { "snapshot_id", current }, { "clear_all", clearAll } };
+                        Console.WriteLine("restored snapshot {0} ({1}), clear_all {2}", id, snapshot["name"], clearAll ? "true" : "false");
+                        reply = new JObject { { "snapshot_id", id }, { "clear_all", clearAll } };
                     }
                 }
                 else

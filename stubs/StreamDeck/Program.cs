@@ -53,7 +53,7 @@ namespace StreamDeck
             while (!ready.WaitOne(200) && !process.HasExited)
             {
             }
-            if (plugin != null)
+            if (ready.WaitOne(0))
             {
                 string line;
                 while ((line = Console.ReadLine()) != null)
