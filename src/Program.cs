@@ -72,11 +72,11 @@ namespace sdPlugin
             {
                 return;
             }
-            JObject info2;
+            JObject parsedInfo;
             try
             {
-                info2 = (JObject)JsonConvert.DeserializeObject(info);
-                AppVersion = info2["plugin"].Value<string>("version");
+                parsedInfo = (JObject)JsonConvert.DeserializeObject(info);
+                AppVersion = parsedInfo["plugin"].Value<string>("version");
             }
             catch (JsonReaderException)
             {
@@ -86,7 +86,7 @@ namespace sdPlugin
 
             var apiUrl = Settings.ApiUrl ?? (Settings.Environment == "staging" ? "https://staging.cloud.example/" : Settings.Environment == "dev"? "https://dev.cloud.example/": "https://cloud.example/");
 
-            new StreamDeckPlugin(port, pluginUuid, registerEvent, info2, apiUrl).Run();
+            new StreamDeckPlugin(port, pluginUuid, registerEvent, parsedInfo, apiUrl).Run();
         }
 
         static void CreateLogger()

@@ -61,7 +61,7 @@ namespace sdPlugin
             }
             ListSnapshots(actionUid, context, () =>
             {
-                cb(snapshotNames.TryGetValue(snapshotId, out string name2) ? name2 : "<unknown>");
+                cb(snapshotNames.TryGetValue(snapshotId, out string listedName) ? listedName : "<unknown>");
             });
         }
 
