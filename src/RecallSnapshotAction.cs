@@ -117,10 +117,10 @@ namespace sdPlugin
 					using (Bitmap overlay = new Bitmap(img.Width, img.Height))
 					{
 
-						var fr = ColorTranslator.FromHtml(ForegroundColor);
-						int fgR = fr.R, fgG = fr.G, fgB = fr.B;
-						var br = ColorTranslator.FromHtml(BackgroundColor);
-						int bgR = br.R, bgG = br.G, bgB = br.B;
+						var fgColor = ColorTranslator.FromHtml(ForegroundColor);
+						int fgR = fgColor.R, fgG = fgColor.G, fgB = fgColor.B;
+						var bgColor = ColorTranslator.FromHtml(BackgroundColor);
+						int bgR = bgColor.R, bgG = bgColor.G, bgB = bgColor.B;
 						Rectangle rect = new Rectangle(Point.Empty, overlay.Size);
 						var bgData = img.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
 						var fgData = overlay.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
