@@ -134,7 +134,7 @@ namespace sdPlugin
 								*((byte*)fgData.Scan0 + offset + 0) = (byte)((fgB * a + bgB * ia) / 0xFF);
 								*((byte*)fgData.Scan0 + offset + 1) = (byte)((fgG * a + bgG * ia) / 0xFF);
 								*((byte*)fgData.Scan0 + offset + 2) = (byte)((fgR * a + bgR * ia) / 0xFF);
-								*((byte*)fgData.Scan0 + offset + 3) = (byte)0xFF;
+								*((byte*)fgData.Scan0 + offset + 3) = 0xFF;
 							}
 						}
 						overlay.UnlockBits(fgData);
